@@ -186,7 +186,7 @@ namespace MelraZo.Client
         /// <summary>
         /// Message 客户端的连接状态
         /// </summary>
-        public MessageConnectionStates MessageConnectionState => this._msgClient?.ConnectionState ?? MessageConnectionStates.Disconnected;
+        public MessageConnectionStates MessageConnectionState => this._msgClient?.ConnectionState ?? MessageConnectionStates.NotConnect;
 
         /// <summary>
         /// 登录成功事件
