@@ -50,8 +50,8 @@ namespace CortexServer
             var request = context.Request;
             bool inBody = HttpMethods.IsPost(request.Method) || HttpMethods.IsPut(request.Method) || HttpMethods.IsPatch(request.Method);
             IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>> received = inBody ? await request.ReadFormAsync() : request.Query;
-            var pairs = received.OrderBy(p => p.Key, StringComparer.Ordinal).ToDictionary(p => p.Key, p => p.Value.ToString());
-            string signed = string.Join("&", pairs.Select(p => p.Key + "=" + p.Value));
+            var pairs = received.ToDictionary(p => p.Key, p => p.Value.ToString());
+            string signed = string.Join("&", pairs.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value));
             string sign = Convert.ToHexStringLower(HMACSHA256.HashData(Encoding.UTF8.GetBytes(SigningKey), Encoding.UTF8.GetBytes(signed)));
             if (sign != request.Headers.Authorization.ToString())
                 return Results.Json(new { Code = 10005 });
