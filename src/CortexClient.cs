@@ -216,15 +216,24 @@ namespace MelraZo.Client
         /// <param name="userNickname">用户昵称（登录 ReqServer 时用）</param>
         /// <param name="userIsGuest">是否是 Guest 账号</param>
         /// <exception cref="ArgumentException">参数不正确</exception>
-        public async void StartConnect(string uuid, string? userAccount, string? userToken, string? userNickname, bool userIsGuest)
+        public void StartConnect(string uuid, string? userAccount, string? userToken, string? userNickname, bool userIsGuest)
         {
             // An empty token fails at once. userAccount and userNickname may be null and are sent
-            // as empty strings.
+            // as empty strings. The checks run here, outside the async part, so the caller catches
+            // the ArgumentException.
             if (string.IsNullOrWhiteSpace(uuid))
                 throw new ArgumentException($"{nameof(uuid)} can not be null or empty", nameof(uuid));
             if (string.IsNullOrWhiteSpace(userToken))
                 throw new ArgumentException($"{nameof(userToken)} can not be null or empty", nameof(userToken));
 
+            this.LoginAndConnect(uuid, userAccount, userToken, userNickname, userIsGuest);
+        }
+
+        /// <summary>
+        /// StartConnect 检查参数后的登录与连接过程
+        /// </summary>
+        private async void LoginAndConnect(string uuid, string? userAccount, string? userToken, string? userNickname, bool userIsGuest)
+        {
             this._uuid = uuid;
             this._userAccount = userAccount;
             this._userToken = userToken;
@@ -296,6 +305,8 @@ namespace MelraZo.Client
         /// </summary>
         public async void Dispose()
         {
+            // A second call returns here: _disposeCTS is already disposed and Cancel would throw.
+            if (this._disposed) return;
             // _disposed is set before cancelling so the login loop, woken by the cancel, sees it
             // and returns.
             this._disposed = true;

@@ -201,10 +201,12 @@ namespace MelraZo.Client
         public async Task<MessageServerResponse> Request(JObject requestJObj, CancellationToken ct)
         {
             string requestId = Guid.NewGuid().ToString();
-            // A caller-supplied request_id is kept, but the waiter is registered under the new
-            // GUID, so the reply must echo the GUID to be matched.
+            // A caller-supplied request_id is kept, and the waiter is registered under it, as the
+            // reply echoes it.
             if (!requestJObj.ContainsKey("request_id"))
                 requestJObj["request_id"] = requestId;
+            else
+                requestId = requestJObj["request_id"].ToText();
             if (!requestJObj.ContainsKey("api_key"))
             {
                 string token = await _tokenProvider.GetTokenAsync(ct);
@@ -386,8 +388,9 @@ namespace MelraZo.Client
         }
 
         /// <summary>
-        /// Runs until CloseAsync. Open or CloseSent receives; Aborted or Closed reconnects with the
-        /// same backoff as ConnectAsync; other states poll every 5s.
+        /// Runs until CloseAsync. Open or CloseSent receives; Aborted, Closed or CloseReceived (the
+        /// server closed the link) reconnects with the same backoff as ConnectAsync; other states
+        /// poll every 5s.
         /// </summary>
         private async void ReceiveLoop()
         {
@@ -426,7 +429,7 @@ namespace MelraZo.Client
                         await DelayNoError(5000, _closeCts.Token);
                     }
                 }
-                else if (state == WebSocketState.Aborted || state == WebSocketState.Closed)
+                else if (state == WebSocketState.Aborted || state == WebSocketState.Closed || state == WebSocketState.CloseReceived)
                 {
                     // Do not overwrite Closed set by CloseAsync.
                     if (ConnectionState != MessageConnectionStates.Closed)
@@ -495,15 +498,15 @@ namespace MelraZo.Client
         }
 
         /// <summary>
-        /// Disposes the socket in every case; an open socket gets a normal close, aborted if that
-        /// fails or takes over CloseTimeout.
+        /// Disposes the socket in every case; an open socket, or one the server began to close,
+        /// gets a normal close, aborted if that fails or takes over CloseTimeout.
         /// </summary>
         private static async Task ReleaseSocketAsync(ClientWebSocket socket)
         {
             using (socket)
             {
                 var state = socket.State;
-                if (state == WebSocketState.Open)
+                if (state == WebSocketState.Open || state == WebSocketState.CloseReceived)
                 {
                     try
                     {

@@ -133,6 +133,14 @@ namespace MelraZo.Client.Tests
         }
 
         [Fact]
+        public void StartConnectThrowsForAnEmptyUuidOrTokenToItsCaller()
+        {
+            Assert.Throws<ArgumentException>(() => this._client.StartConnect(" ", "account-7", "token-7", "Nick", false));
+            Assert.Throws<ArgumentException>(() => this._client.StartConnect("uuid-7", "account-7", "", "Nick", false));
+            Assert.Empty(this._handler.Sent);
+        }
+
+        [Fact]
         public async Task ServerTimeIsFetchedWhenForcedAndCachedOtherwise()
         {
             this._handler.Answer = (path, ct) => Reply("{\"Code\":1,\"TS\":1700000000}");

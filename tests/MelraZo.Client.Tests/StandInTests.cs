@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Threading.Channels;
 using CortexServer;
 using MelraZo.Client.Events;
@@ -105,6 +106,9 @@ namespace MelraZo.Client.Tests
             await Publish(publisher, "news");
             await Publish(publisher, "shop");
             Assert.Equal("shop", await this.NextTopic());
+
+            var reply = await publisher.Request(new JObject { ["event"] = "subscribe", ["topics"] = new JArray("x"), ["request_id"] = "own-id" }, CancellationToken.None);
+            Assert.Equal("own-id", reply.RequestId);
             await publisher.CloseAsync();
         }
 
@@ -160,6 +164,35 @@ namespace MelraZo.Client.Tests
         }
 
         [Fact]
+        public async Task LinkClosedByTheServerReconnects()
+        {
+            await this.LoginAsync();
+            // A message server that closes the first connection with a close frame and keeps the next.
+            int connects = 0;
+            var closer = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            closer.UseWebSockets();
+            closer.Map("/ws", async context =>
+            {
+                using var socket = await context.WebSockets.AcceptWebSocketAsync();
+                if (Interlocked.Increment(ref connects) == 1)
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                await socket.ReceiveAsync(new byte[1024], CancellationToken.None);
+            });
+            await closer.StartAsync();
+            var states = Channel.CreateUnbounded<MessageConnectionStates>();
+            var client = new MessageClient("ws" + closer.Urls.Single().Substring("http".Length) + "/ws", new MessageClientTokenProvider(null, this._client, Uuid), null);
+            client.OnConnectionStateChanged += (sender, e) => states.Writer.TryWrite(e.ConnectionState);
+
+            await client.ConnectAsync();
+
+            foreach (var state in new[] { MessageConnectionStates.Connecting, MessageConnectionStates.Connected, MessageConnectionStates.Reconnecting, MessageConnectionStates.Connected })
+                Assert.Equal(state, await states.Reader.ReadAsync().AsTask().WaitAsync(Wait));
+            Assert.Equal(2, connects);
+            await client.CloseAsync();
+            await closer.DisposeAsync();
+        }
+
+        [Fact]
         public async Task DisposeClosesTheMessageConnection()
         {
             await this.LoginAsync();
@@ -168,6 +201,8 @@ namespace MelraZo.Client.Tests
             this._disposed = true;
 
             Assert.Equal(MessageConnectionStates.Closed, await this.NextState());
+            Assert.Equal(MessageConnectionStates.Closed, this._client.MessageConnectionState);
+            this._client.Dispose();
             Assert.Equal(MessageConnectionStates.Closed, this._client.MessageConnectionState);
         }
     }
