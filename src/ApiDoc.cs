@@ -40,8 +40,8 @@ namespace MelraZo.Client
         public bool IsNoLoginAPI(string path)
         {
             // Plain entries match the whole path case-insensitively. An entry with a ":name"
-            // segment becomes a regex, and that match is case-sensitive and unanchored, so
-            // "game/:title" also matches any path containing "game/x".
+            // segment becomes a regex, and that match is case-sensitive and anchored, so
+            // "game/:title" matches "game/x" (with an optional leading or trailing '/') only.
             return this._noLoginApi.Any(x =>
             {
                 if (!x.Contains(":"))
@@ -52,9 +52,7 @@ namespace MelraZo.Client
                 {
                     // 这种模式的 /game/:title/
                     var regex = Regex.Replace(x, @"\:[^/]+", "[^/]+");
-                    // Regex.IsMatch finds a match anywhere in the path, so a longer path that
-                    // contains the pattern also counts as a no-login API.
-                    return Regex.IsMatch(path, regex);
+                    return Regex.IsMatch(path, "^/?" + regex + "/?$");
                 }
 
             });

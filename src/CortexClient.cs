@@ -410,11 +410,12 @@ namespace MelraZo.Client
             }
 
             // 如果指定了非 CancellationToken.None 的 CancellationToken 则触发取消
+            CancellationTokenRegistration ctRegistration = default;
             if (ct != CancellationToken.None && cancelOrEndCts != null)
             {
                 // This registration is made only when a timeout exists. With no timeout, ct
-                // reaches InnerRequestAsync directly.
-                ct.Register(() =>
+                // reaches InnerRequestAsync directly. It is disposed in the finally below.
+                ctRegistration = ct.Register(() =>
                 {
                     if (!cancelOrEndCts.IsCancellationRequested)
                         cancelOrEndCts.Cancel();
@@ -427,6 +428,7 @@ namespace MelraZo.Client
             }
             finally
             {
+                ctRegistration.Dispose();
                 // Cancelling stops the pending timeout delay before the source is disposed.
                 if (cancelOrEndCts != null)
                 {
@@ -803,7 +805,7 @@ namespace MelraZo.Client
             else
             {
                 // 没有取到服务器时间，使用本地时间，并尝试获取服务器时间
-                parameters.Add("time", (DateTime.UtcNow - UTCTimeBase).TotalSeconds);
+                parameters.Add("time", (long)(DateTime.UtcNow - UTCTimeBase).TotalSeconds);
                 // A missing server time is treated like error 10005, which schedules a background
                 // sync unless one is already running.
                 this.TryFixServerError(path, 10005);

@@ -213,9 +213,9 @@ namespace MelraZo.Client
                 requestJObj["api_key"] = token;
             }
             
-            // The bool result is ignored; after SendTimeout ms the send proceeds without holding
-            // the semaphore, yet finally still releases it.
-            await _sendSS.WaitAsync(SendTimeout, ct);
+            // Without the semaphore after SendTimeout ms, nothing is sent and nothing released.
+            if (!await _sendSS.WaitAsync(SendTimeout, ct))
+                throw new TimeoutException($"Timeout by the limit:{SendTimeout}ms");
             Task<MessageServerResponse> responseTask;
             try
             {
@@ -541,7 +541,7 @@ namespace MelraZo.Client
             if (taskSrc.Task.IsCompleted) return taskSrc.Task;
 
             var cancelTimerCts = new CancellationTokenSource();
-            ct.Register(() =>
+            var ctRegistration = ct.Register(() =>
             {
                 if (!cancelTimerCts.IsCancellationRequested) cancelTimerCts.Cancel();
                 taskSrc.TrySetCanceled();
@@ -554,9 +554,11 @@ namespace MelraZo.Client
                         taskSrc.TrySetException(new TimeoutException($"Timeout by the limit:{ms}ms"));
                 });
 
-            // Cancels and disposes the timer source once the waiter finishes, whichever way.
+            // Drops the registration on ct, then cancels and disposes the timer source once the
+            // waiter finishes, whichever way.
             return taskSrc.Task.ContinueWith(t =>
             {
+                ctRegistration.Dispose();
                 cancelTimerCts.Cancel();
                 cancelTimerCts.Dispose();
             });
