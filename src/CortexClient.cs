@@ -603,7 +603,7 @@ namespace MelraZo.Client
         private async void TryFixServerError(string path, int serverCode)
         {
             // 10005
-            if (serverCode == 10005 && path != "getServerTime" && path != "ixtelinAccount" && !this._isDuringGetServerTime)
+            if (serverCode == ServerCodes.AuthenticationInvalid && path != "getServerTime" && path != "ixtelinAccount" && !this._isDuringGetServerTime)
             {
                 // 服务器时间错误，有机会发生过一次缓存到的服务器时间实际上不是服务器的时间，由于接下来请求服务器时确没有主动改正这个时间
                 // 所以会时间校准出错
@@ -623,7 +623,7 @@ namespace MelraZo.Client
                 }
             }
             // -2
-            else if (serverCode == -2 && path != "ixtelinAccount" && !this._isDuringLogin)
+            else if (serverCode == ServerCodes.NotLogin && path != "ixtelinAccount" && !this._isDuringLogin)
             {
                 // 未登录或登录校验不通过
 
@@ -703,7 +703,7 @@ namespace MelraZo.Client
                             // 强制校验服务器 Code
                             throw new ServerException(0, "Code not found.", request, this._debug);
                         }
-                        else if (code.ToInt() != 1)
+                        else if (code.ToInt() != ServerCodes.Success)
                         {
                             throw new ServerException(code.ToInt(), string.Empty, request, this._debug);
                         }
@@ -808,7 +808,7 @@ namespace MelraZo.Client
                 parameters.Add("time", (long)(DateTime.UtcNow - UTCTimeBase).TotalSeconds);
                 // A missing server time is treated like error 10005, which schedules a background
                 // sync unless one is already running.
-                this.TryFixServerError(path, 10005);
+                this.TryFixServerError(path, ServerCodes.AuthenticationInvalid);
             }
 
             // Sorting by ordinal key gives a stable order so the client and server sign the same
