@@ -41,13 +41,13 @@ namespace MelraZo.Client
         private readonly Dictionary<string, TaskCompletionSource<MessageServerResponse>> _responseWaiter =
             new Dictionary<string, TaskCompletionSource<MessageServerResponse>>();
         #endregion
-        public MessageClient(string url, MessageClientTokenProvider headerProvider, ICortexClientLogger logger)
+        public MessageClient(string url, MessageClientTokenProvider tokenProvider, ICortexClientLogger logger)
         {
             if (string.IsNullOrEmpty(url))
                 throw new ArgumentException("url can not be null or empty", nameof(url));
             _logger = logger;
             _serverUrl = url;
-            _tokenProvider = headerProvider;
+            _tokenProvider = tokenProvider;
             ConnectionState = MessageConnectionStates.NotConnect;
         }
 
