@@ -423,8 +423,7 @@ namespace MelraZo.Client
             }
             try
             {
-                var result = await this.InnerRequestAsync(path, method, parameters, autoCheckServerCode, cancelOrEndCts != null ? cancelOrEndCts.Token : ct);
-                return result;
+                return await this.InnerRequestAsync(path, method, parameters, autoCheckServerCode, cancelOrEndCts != null ? cancelOrEndCts.Token : ct);
             }
             finally
             {
@@ -688,7 +687,7 @@ namespace MelraZo.Client
             {
                 // The JSON is parsed on the thread pool. Any parse error other than
                 // ServerException becomes ClientFormatException carrying the raw content.
-                var result = await Task.Run(() =>
+                return await Task.Run(() =>
                 {
                     // 解析收到的 Json
                     var json = JObject.Parse(content);
@@ -715,7 +714,6 @@ namespace MelraZo.Client
                         Data = json,
                     };
                 }, ct);
-                return result;
             }
             catch (ServerException serverEx)
             {
@@ -859,7 +857,7 @@ namespace MelraZo.Client
                 string value;
                 if (pair.Value != null)
                 {
-                    value = pair.Value is string ? pair.Value as string : pair.Value.ToString();
+                    value = pair.Value.ToString();
                 }
                 else
                 {

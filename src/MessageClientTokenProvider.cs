@@ -43,13 +43,11 @@ namespace MelraZo.Client
         private async Task<MessageServerToken> GetMessageServerTokenAsync(CancellationToken ct)
         {
             RequestResult res = await _client.RequestAsync("ws-token", HttpMethod.Get, null, true, ct);
-            var token = new MessageServerToken
+            return new MessageServerToken
             {
                 Token = res.Data["Token"].ToText(),
                 ExpireTime = res.Data["ExpireTime"].ToDateTime()
             };
-            return token;
-
         }
     }
 }
