@@ -13,10 +13,10 @@ namespace MelraZo.Client
         /// </summary>
         public override string ToString()
         {
-            string tokenName = Token ?? String.Empty;
-            if (tokenName.Length > 6)
-                tokenName = tokenName.Substring(0, 3) + "***" + tokenName.Substring(tokenName.Length - 3, 3);
-            return $"Expire={ExpireTime}, Token={tokenName}";
+            string tokenText = Token ?? String.Empty;
+            if (tokenText.Length > 6)
+                tokenText = tokenText.Substring(0, 3) + "***" + tokenText.Substring(tokenText.Length - 3, 3);
+            return $"Expire={ExpireTime}, Token={tokenText}";
         }
     }
 }
